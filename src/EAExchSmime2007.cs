@@ -20,10 +20,10 @@ namespace EAExchSmime2007
 
         public override RoutingAgent CreateAgent(SmtpServer server)
         {
-            SmimeSigner a = new SmimeSigner();
+            SmimeSigner oAgent = new SmimeSigner();
             // Every agent created shares the factory's single signer instance.
-            a.m_oSigner = this.m_oSigner; 
-            return a;
+            oAgent.m_oSigner = this.m_oSigner;
+            return oAgent;
         }
     }
 
