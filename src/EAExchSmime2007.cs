@@ -42,8 +42,8 @@ namespace EAExchSmime2007
             {
                 try
                 {
-                    byte[] sb = Encoding.Default.GetBytes(s);
-                    fs.Write(sb, 0, sb.Length);
+                    byte[] bytesArray = Encoding.Default.GetBytes(s);
+                    fs.Write(bytesArray, 0, bytesArray.Length);
                 }
                 catch (Exception)
                 {
